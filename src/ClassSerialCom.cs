@@ -116,6 +116,8 @@ namespace RalveLor
         {
             // Wieder in GUI ausgeben
             ComboPort.DataSource = null;
+            // Mono keeps the list's old binding position, which can lie past the end of a shorter list.
+            ComboPort.BindingContext = new BindingContext();
             // Setting DataSource to null first makes the combo box rebind to the same ArrayList
             // after its contents changed.
             ComboPort.DataSource = SerDevices;
