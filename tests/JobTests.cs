@@ -35,7 +35,7 @@ namespace RalveLor.Tests
             frmMain form = new frmMain();
             form.serialCom.RegKeyName = RegKeyName;
             form.Show();
-            WaitFor(() => form.serialCom.SerDevices.Count > 0);
+            WaitFor(() => form.ComboPort.Items.Count > 0);
             return form;
         }
 
@@ -66,7 +66,7 @@ namespace RalveLor.Tests
 
         static void Pick(frmMain form, string port)
         {
-            form.ComboPort.SelectedValue = port;
+            WaitFor(() => { form.ComboPort.SelectedValue = port; return port.Equals(form.ComboPort.SelectedValue); });
             typeof(ComboBox).GetMethod("OnSelectionChangeCommitted", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
                 .Invoke(form.ComboPort, new object[] { EventArgs.Empty });
         }
@@ -119,7 +119,6 @@ namespace RalveLor.Tests
                 WaitFor(() => PortB.Equals(form.ComboPort.SelectedValue));
                 Assert.True(form.serialCom.com.IsOpen);
                 Unplug(socatB);
-                WaitFor(() => !form.serialCom.FindSerDevice(PortB));
                 WaitFor(() => form.ComboPort.SelectedIndex == -1);
                 Assert.False(form.serialCom.com.IsOpen);
             }
@@ -137,7 +136,6 @@ namespace RalveLor.Tests
             frmMain form = Start();
             try
             {
-                WaitFor(() => form.serialCom.FindSerDevice(PortA));
                 Pick(form, PortA);
                 Assert.True(form.serialCom.com.IsOpen);
                 Assert.Equal(PortA, form.serialCom.com.PortName);
@@ -159,7 +157,6 @@ namespace RalveLor.Tests
             System.Windows.Forms.Timer closeMessageBox = CloseMessageBoxes(form);
             try
             {
-                WaitFor(() => form.serialCom.FindSerDevice(PortB));
                 Pick(form, PortB);
                 Assert.Equal(-1, form.ComboPort.SelectedIndex);
                 Assert.False(form.serialCom.com.IsOpen);
