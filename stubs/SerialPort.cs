@@ -4,6 +4,7 @@
 // line settings are only kept, as a pseudo-terminal has none.
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Runtime.InteropServices;
 using System.Threading;
 
 namespace System.IO.Ports
@@ -46,15 +47,33 @@ namespace System.IO.Ports
             reader.Start(BaseStream);
         }
 
+        [StructLayout(LayoutKind.Sequential)]
+        private struct PollFd
+        {
+            public int fd;
+            public short events;
+            public short revents;
+        }
+
+        [DllImport("libc")]
+        private static extern int poll(ref PollFd fds, uint nfds, int timeout);
+
         private void Read(object stream)
         {
+            FileStream file = (FileStream)stream;
+            PollFd pollFd = new PollFd { fd = (int)file.SafeFileHandle.DangerousGetHandle(), events = 1 };
             byte[] buffer = new byte[ReadBufferSize];
             try
             {
-                int count;
-                // A read still pending when the port is closed ends the reader with what it got.
-                while ((count = ((Stream)stream).Read(buffer, 0, buffer.Length)) > 0 && stream == BaseStream)
+                // Waits in short steps, so that a reader of a closed port never takes the bytes of
+                // the next one; the reader closes its own file.
+                while (file == BaseStream)
                 {
+                    if (poll(ref pollFd, 1, 100) < 1 || file != BaseStream)
+                        continue;
+                    int count = file.Read(buffer, 0, buffer.Length);
+                    if (count == 0)
+                        break;
                     lock (received)
                         for (int i = 0; i < count; i++)
                             received.Enqueue(buffer[i]);
@@ -67,11 +86,9 @@ namespace System.IO.Ports
             }
             catch (IOException)
             {
-                // the device went away (pseudo-terminal hung up) or the port was closed
+                // the device went away: the pseudo-terminal hung up
             }
-            catch (ObjectDisposedException)
-            {
-            }
+            file.Close();
         }
 
         public int ReadByte()
@@ -86,8 +103,6 @@ namespace System.IO.Ports
 
         public void Close()
         {
-            if (BaseStream != null)
-                BaseStream.Close();
             BaseStream = null;
         }
 
