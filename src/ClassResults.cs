@@ -24,6 +24,7 @@ namespace RalveLor
             string blockInfo = "0a";
             string blockinfo2 = "1e";
             const int blockLength = 4;
+            Trigger = 0;
             Values.Clear();
 
             // bytes before the start marker are skipped
