@@ -170,7 +170,7 @@ namespace RalveLor.Tests
         }
 
         [Fact]
-        public void Transfer_WritesTheReportOpensItAndWaitsAgain()
+        public void Transfer_WritesTheReportAndWaitsAgain()
         {
             Registry.SetValue(RegKey, "LastPortName", PortA);
             Process socat = Plug(PortA, DeviceA);
