@@ -37,13 +37,15 @@ namespace RalveLor
             string addon = "";
             // A trailing colon is stripped so that "Port:" and "Port" share one table row, and it
             // is appended again to the result.
-            if (textIdAjust.Substring(textIdAjust.Length - 1) == ":")
+            if (textIdAjust.EndsWith(":"))
             {
                 textIdAjust = textIdAjust.Substring(0, textIdAjust.Length - 1);
                 addon = ":";
             }
             //xpath-query ausfüheren
-            XmlNode Row = Xdoc.SelectSingleNode("//language[txtId='" + textIdAjust + "']");
+            // A text with an apostrophe is quoted with double quotes, so it stays one XPath literal.
+            string quote = textIdAjust.Contains("'") ? "\"" : "'";
+            XmlNode Row = Xdoc.SelectSingleNode("//language[txtId=" + quote + textIdAjust + quote + "]");
             // Missing ids or languages come back as "xxx", so an untranslated text shows up on
             // screen instead of throwing.
             string r = "xxx";

@@ -28,7 +28,10 @@ namespace RalveLor
             Values.Clear();
 
             // bytes before the start marker are skipped
-            int index = bytesHex.IndexOf(startReadingHex1);
+            int index = ClassSerialCom.IndexOfHex(bytesHex, startReadingHex1);
+            // the tail of a frame whose start was missed (port opened mid-transfer) holds no readings
+            if (index < 0)
+                return;
             byte blockcount = Convert.ToByte(bytesHex.Substring(index + startReadingHex1.Length, blockLength / 2), 16);
             index = (blockcount * blockLength / 2) + index + startReadingHex1.Length + 2;
 
@@ -40,7 +43,7 @@ namespace RalveLor
             if (bytesHex.Substring(index, blockinfo2.Length) == blockinfo2)
             {
                 Trigger = Convert.ToInt16(bytesHex.Substring(index + blockinfo2.Length, blockLength), 16);
-                int BlocklaengeByte = Convert.ToInt16(bytesHex.Substring(index + blockinfo2.Length + blockLength, blockLength), 16);
+                int BlocklaengeByte = Convert.ToUInt16(bytesHex.Substring(index + blockinfo2.Length + blockLength, blockLength), 16);
                 index = index + blockinfo2.Length + 2 * blockLength;
                 // each reading is a 16-bit value, 4 hex characters
                 for (int i = 0; i < BlocklaengeByte / 2; i++)

@@ -118,9 +118,8 @@ namespace RalveLor
             ComboPort.DataSource = null;
             // Mono keeps the list's old binding position, which can lie past the end of a shorter list.
             ComboPort.BindingContext = new BindingContext();
-            // Setting DataSource to null first makes the combo box rebind to the same ArrayList
-            // after its contents changed.
-            ComboPort.DataSource = SerDevices;
+            // The combo box gets its own copy of the list, which the polling thread never changes.
+            ComboPort.DataSource = new ArrayList(SerDevices);
             //wenn comports vorhanden
             if (SerDevices.Count > 0)
             {
@@ -184,11 +183,11 @@ namespace RalveLor
             }
 
             //blockstart suchen
-            if (bytesHex.Contains(startReadingHex1) && bytesHex.IndexOf(startReadingHex1) + 50 < bytesHex.Length && BlocklaengeByte == 0)
+            if (IndexOfHex(bytesHex, startReadingHex1) >= 0 && IndexOfHex(bytesHex, startReadingHex1) + 50 < bytesHex.Length && BlocklaengeByte == 0)
             {
                 // aktuelles bild springen
 
-                index = bytesHex.IndexOf(startReadingHex1);
+                index = IndexOfHex(bytesHex, startReadingHex1);
 
                 bytesHex = bytesHex.Substring(index);
                 index = 0;
@@ -216,7 +215,7 @@ namespace RalveLor
                     int trigger = Convert.ToInt16(bytesHex.Substring(index + blockinfo2.Length, blockLength), 16);
                     // The 1E block holds two 16-bit values; the second is the block length that
                     // sizes the progress bar.
-                    BlocklaengeByte = Convert.ToInt16(bytesHex.Substring(index + blockinfo2.Length + blockLength, blockLength), 16);
+                    BlocklaengeByte = Convert.ToUInt16(bytesHex.Substring(index + blockinfo2.Length + blockLength, blockLength), 16);
                 }
                 ComboPort.Invoke(new MethodInvoker(DataReceivedGuiStart));
             }
@@ -225,7 +224,7 @@ namespace RalveLor
             // Progress is updated on every chunk while a transfer is active.
             if (BlocklaengeByte != 0) frmMain1.Invoke(new MethodInvoker(DataReceivedGuiUpdate));
             // ende ist somit bestimmt
-            if (bytesHex.Contains(startReadingHex2))
+            if (IndexOfHex(bytesHex, startReadingHex2) >= 0)
             {
                 // The end marker completes the transfer: the hex is decoded, the report written
                 // and opened, and state reset for the next reading.
@@ -286,6 +285,16 @@ namespace RalveLor
 
 
         private string NotExistingPort = "COM100";
+        /// <summary>
+        /// Finds a marker at a byte boundary of the hex string, two characters per byte; -1 if none.
+        /// </summary>
+        public static int IndexOfHex(string bytesHex, string marker)
+        {
+            int index = bytesHex.IndexOf(marker);
+            while (index % 2 == 1)
+                index = bytesHex.IndexOf(marker, index + 1);
+            return index;
+        }
         /// <summary>
         /// Rebuilds the port list only when the number of ports changes; returns true when the
         /// combo box must be refreshed.
@@ -419,6 +428,10 @@ namespace RalveLor
                 }
                 catch (Exception )
                 {
+                    // A port that fails to close is left unhooked, and a fresh one takes its place.
+                    com.DataReceived -= new SerialDataReceivedEventHandler(com_DataReceived);
+                    com = new SerialPort();
+                    init_port();
                 }
 
                 //neues setzen und öffnen

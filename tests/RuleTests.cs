@@ -27,7 +27,11 @@ namespace RalveLor.Tests
             try
             {
                 using (frmMain form = new frmMain())
+                {
                     Assert.Equal("Port:", form.Controls["labelPort"].Text);
+                    // an empty text has no row: it gets the placeholder
+                    Assert.Equal("xxx", form.language.tr(""));
+                }
             }
             finally
             {
@@ -47,6 +51,8 @@ namespace RalveLor.Tests
         {
             Assert.Equal(new[] { "Trigger;7", "Nr;Wert", "1;3000" },
                 Report("00ffd512" + "ffd5d5d5" + "0101" + "0a0100" + "1e" + "0007" + "0002" + "0bb8" + "ffaaaaaa"));
+            // only the tail of a frame: no start marker at all
+            Assert.Equal(new[] { "Trigger;0", "Nr;Wert" }, Report("00010002" + "ffaaaaaa"));
         }
     }
 }
