@@ -116,8 +116,6 @@ namespace RalveLor
         {
             // Wieder in GUI ausgeben
             ComboPort.DataSource = null;
-            // Mono keeps the list's old binding position, which can lie past the end of a shorter list.
-            ComboPort.BindingContext = new BindingContext();
             // The combo box gets its own copy of the list, which the polling thread never changes.
             ComboPort.DataSource = new ArrayList(SerDevices);
             //wenn comports vorhanden
