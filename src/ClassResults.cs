@@ -20,7 +20,7 @@ namespace RalveLor
         /// </summary>
         public void Crack(string bytesHex)
         {
-            string startReadingHex1 = "ffd5d5d5";
+            string startReadingHex = "ffd5d5d5";
             string blockInfo = "0a";
             string blockinfo2 = "1e";
             const int blockLength = 4;
@@ -28,12 +28,12 @@ namespace RalveLor
             Values.Clear();
 
             // bytes before the start marker are skipped
-            int index = ClassSerialCom.IndexOfHex(bytesHex, startReadingHex1);
+            int index = ClassSerialCom.IndexOfHex(bytesHex, startReadingHex);
             // the tail of a frame whose start was missed (port opened mid-transfer) holds no readings
             if (index < 0)
                 return;
-            byte blockcount = Convert.ToByte(bytesHex.Substring(index + startReadingHex1.Length, blockLength / 2), 16);
-            index = (blockcount * blockLength / 2) + index + startReadingHex1.Length + 2;
+            byte blockcount = Convert.ToByte(bytesHex.Substring(index + startReadingHex.Length, blockLength / 2), 16);
+            index = (blockcount * blockLength / 2) + index + startReadingHex.Length + 2;
 
             if (bytesHex.Substring(index, blockInfo.Length) == blockInfo)
             {

@@ -167,8 +167,8 @@ namespace RalveLor
 
         void com_DataReceived(object Sender, SerialDataReceivedEventArgs e)
         {
-            string startReadingHex1 = "ffd5d5d5";
-            string startReadingHex2 = "ffaaaaaa";
+            string startReadingHex = "ffd5d5d5";
+            string endReadingHex = "ffaaaaaa";
             string blockInfo = "0a"; //wird einmal geschickt nach blockstart
             string blockinfo2 = "1e"; //muss gesucht werden nach blockinfo
             int index = 0;
@@ -181,11 +181,11 @@ namespace RalveLor
             }
 
             //blockstart suchen
-            if (IndexOfHex(bytesHex, startReadingHex1) >= 0 && IndexOfHex(bytesHex, startReadingHex1) + 50 < bytesHex.Length && BlocklaengeByte == 0)
+            if (IndexOfHex(bytesHex, startReadingHex) >= 0 && IndexOfHex(bytesHex, startReadingHex) + 50 < bytesHex.Length && BlocklaengeByte == 0)
             {
                 // aktuelles bild springen
 
-                index = IndexOfHex(bytesHex, startReadingHex1);
+                index = IndexOfHex(bytesHex, startReadingHex);
 
                 bytesHex = bytesHex.Substring(index);
                 index = 0;
@@ -193,11 +193,11 @@ namespace RalveLor
                 const int blockLength = 4;
                 // The byte right after the start marker is a count of 2-byte entries; for a count
                 // of 3, index moves to 3*4/2 + 8 + 2 = 16.
-                byte blockcount = Convert.ToByte(bytesHex.Substring(index + startReadingHex1.Length, blockLength / 2), 16);
+                byte blockcount = Convert.ToByte(bytesHex.Substring(index + startReadingHex.Length, blockLength / 2), 16);
 
                 //fahre ans ende des blockes
                 //fahre vor den anfang des nächsten blockes
-                index = (blockcount * blockLength / 2) + index + startReadingHex1.Length + 2;
+                index = (blockcount * blockLength / 2) + index + startReadingHex.Length + 2;
 
                 //übertragungsprameterblock abarbeiten
                 if (bytesHex.Substring(index, blockInfo.Length) == blockInfo)
@@ -222,7 +222,7 @@ namespace RalveLor
             // Progress is updated on every chunk while a transfer is active.
             if (BlocklaengeByte != 0) frmMain1.Invoke(new MethodInvoker(DataReceivedGuiUpdate));
             // ende ist somit bestimmt
-            if (IndexOfHex(bytesHex, startReadingHex2) >= 0)
+            if (IndexOfHex(bytesHex, endReadingHex) >= 0)
             {
                 // The end marker completes the transfer: the hex is decoded, the report written
                 // and opened, and state reset for the next reading.
