@@ -210,7 +210,6 @@ namespace RalveLor
                 //findet 1E Block und let blockegröße fest
                 if (bytesHex.Substring(index, blockinfo2.Length) == blockinfo2)
                 {
-                    int trigger = Convert.ToInt16(bytesHex.Substring(index + blockinfo2.Length, blockLength), 16);
                     // The 1E block holds two 16-bit values; the second is the block length that
                     // sizes the progress bar.
                     BlocklaengeByte = Convert.ToUInt16(bytesHex.Substring(index + blockinfo2.Length + blockLength, blockLength), 16);
