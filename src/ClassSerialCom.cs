@@ -359,12 +359,12 @@ namespace RalveLor
                     }
                     catch (System.Security.SecurityException ecx)
                     {
-                        System.Windows.Forms.MessageBox.Show(ComboPort.Parent as frmMain, "You can not start this Program from a Network Drive\r\nPlease copy the Program to a Local Disk\r\n" + ecx.Message);
+                        System.Windows.Forms.MessageBox.Show(ComboPort.Parent, "You can not start this Program from a Network Drive\r\nPlease copy the Program to a Local Disk\r\n" + ecx.Message);
                         break;
                     }
                     catch (Exception ex)
                     {
-                        System.Windows.Forms.MessageBox.Show(ComboPort.Parent as frmMain, ex.GetType().ToString());
+                        System.Windows.Forms.MessageBox.Show(ComboPort.Parent, ex.GetType().ToString());
                     }
                 }
                 serTest.Dispose();
