@@ -191,7 +191,7 @@ namespace RalveLor
                 index = 0;
                 //läged des blocks bestimmen
                 const int blockLength = 4;
-                // The byte right after the start marker is a count of 2-byte entries; for a count
+                // The byte right after the start marker counts the device block's bytes; for a count
                 // of 3, index moves to 3*4/2 + 8 + 2 = 16.
                 byte blockcount = Convert.ToByte(bytesHex.Substring(index + startReadingHex.Length, blockLength / 2), 16);
 
