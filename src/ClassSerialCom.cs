@@ -181,11 +181,10 @@ namespace RalveLor
             }
 
             //blockstart suchen
-            if (IndexOfHex(bytesHex, startReadingHex) >= 0 && IndexOfHex(bytesHex, startReadingHex) + 50 < bytesHex.Length && BlocklaengeByte == 0)
+            index = IndexOfHex(bytesHex, startReadingHex);
+            if (index >= 0 && index + 50 < bytesHex.Length && BlocklaengeByte == 0)
             {
                 // aktuelles bild springen
-
-                index = IndexOfHex(bytesHex, startReadingHex);
 
                 bytesHex = bytesHex.Substring(index);
                 index = 0;
